@@ -12,11 +12,12 @@ namespace CyneRex.GeoIp.Timezone
             int ch = 0;
             int length = 0;
 
-            var geohash = new char[precision];
             var latitudeRange = new[]{ -90.0, 90.0 };
             var longitudeRange = new[]{ -180.0, 180.0 };
 
             if (precision < 1 || precision > 20) precision = 12;
+
+            var geohash = new char[precision];
 
             while (length < precision)
             {
