@@ -1,5 +1,4 @@
 using System;
-using CyneRex.GeoIp;
 
 namespace CyneRex.GeoIp.Example
 {

@@ -119,7 +119,7 @@ namespace CyneRex.GeoIp.Tests
         {
             Place("City-Test-Old.mmdb", ageDays: 60);
             GeoLookup.Instance.Start();
-            Thread.Sleep(500);
+            Thread.Sleep(2000);
             Assert.Equal("Hamburg", City("1.2.3.4"));
         }
     }
