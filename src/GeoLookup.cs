@@ -33,6 +33,7 @@ namespace CyneRex.GeoIp
         private MaxMind.Db.Reader _reader;
         private int _starting;
         private bool _started;
+        private readonly object _startSync = new object();
 
         private readonly Global.Threads.DataLock _readerSync = new Global.Threads.DataLock();
 
@@ -53,9 +54,11 @@ namespace CyneRex.GeoIp
         public void Start()
         {
             if (_started) return;
+            Monitor.Enter(_startSync);
             _starting = 1;
             try
             {
+                if (_started) return;
                 var filePath = SettingsLocationManager.Instance.GetFilePath(SettingsType.GlobalConfig, DbFileName);
                 var filePathLastCheck = SettingsLocationManager.Instance.GetFilePath(SettingsType.GlobalConfig, DbFileNameLastCheck);
 
@@ -73,6 +76,7 @@ namespace CyneRex.GeoIp
             finally
             {
                 _started = true;
+                Monitor.Exit(_startSync);
             }
         }
 
@@ -173,6 +177,7 @@ namespace CyneRex.GeoIp
                 var wr = wc.DownloadData(url);
                 if (wr == null) return;
                 var tmpFolder = Path.Combine(Path.GetDirectoryName(filePath), "Tmp");
+                if (Directory.Exists(tmpFolder)) Directory.Delete(tmpFolder, true);
 
                 using (var zip = new GZipStream(new MemoryStream(wr), CompressionMode.Decompress, true))
                 using (var tar = new TarInputStream(zip))
@@ -181,13 +186,20 @@ namespace CyneRex.GeoIp
                 }
                 var tmpFile = Directory.GetFiles(tmpFolder, "*.mmdb", SearchOption.AllDirectories).FirstOrDefault();
                 if (tmpFile == null) { throw new FileNotFoundException("File not found after extart tar.gz"); }
+                using (new MaxMind.Db.Reader(tmpFile, FileAccessMode.Memory)) { }
 
                 try
                 {
                     _readerSync.EnterWriteLock();
                     _reader?.Dispose();
-                    File.Copy(tmpFile, filePath, true);
-                    _reader = new MaxMind.Db.Reader(filePath);
+                    try
+                    {
+                        File.Copy(tmpFile, filePath, true);
+                    }
+                    finally
+                    {
+                        _reader = new MaxMind.Db.Reader(filePath);
+                    }
                     File.WriteAllText(lastCheckFilePath, DateTime.UtcNow.ToString(DateTimeFormat, CultureInfo.InvariantCulture));
                 }
                 finally
