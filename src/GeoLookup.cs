@@ -23,7 +23,7 @@ namespace CyneRex.GeoIp
     public class GeoLookup
     {
         private const string DefaultDbFileUrl = "https://static.geodata.example/3rd/geo/GeoLite2-City.tar.gz";
-        private const string DefaultDbFileHash = "https://static.geodata.example/3rd/geo/GeoLite2-City.mmdb.md5";
+        private const string DefaultDbFileHashUrl = "https://static.geodata.example/3rd/geo/GeoLite2-City.mmdb.md5";
 
         private const string DbFileName = "GeoLite2-City.mmdb";
         private const string DbFileNameLastCheck = "GeoLite2-City.mmdb.dt";
@@ -112,7 +112,7 @@ namespace CyneRex.GeoIp
             _log.Trace("GeoLookup.CheckStart waiting init start");
             while (!_started)
             {
-                Thread.Sleep(UpdateTimeoutDays);
+                Thread.Sleep(30);
             }
             _log.Trace("GeoLookup.CheckStart waiting init end");
         }
@@ -256,7 +256,7 @@ namespace CyneRex.GeoIp
         private static (string Url, string HashUrl) GetSettings()
         {
             var url = GlobalSettings.Settings.ReadSetting<string>("ZennoPoster", "GeoLookup", "GeoLite2CityBase", DefaultDbFileUrl, false);
-            var hashUrl = GlobalSettings.Settings.ReadSetting<string>("ZennoPoster", "GeoLookup", "GeoLite2CityBaseHash", DefaultDbFileHash, false);
+            var hashUrl = GlobalSettings.Settings.ReadSetting<string>("ZennoPoster", "GeoLookup", "GeoLite2CityBaseHash", DefaultDbFileHashUrl, false);
             var version = GlobalSettings.Settings.ReadSetting<int>("ZennoPoster", "GeoLookup", "GeoLite2CityBaseVersion", 1, false);
             var installedVersion = 2;
             if (version < installedVersion)
