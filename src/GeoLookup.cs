@@ -416,20 +416,20 @@ namespace CyneRex.GeoIp
                     }
 
                     return new Location(
-                        (double)               loc["latitude"]                           ,
-                        (double)               loc["longitude"]                          ,
-                                          country                     ?["iso_code"]  ?.ToString() ?? string.Empty,
-                        countryNames                                                    != null
+                        (double)loc["latitude"],
+                        (double)loc["longitude"],
+                        country?["iso_code"]?.ToString() ?? string.Empty,
+                        countryNames != null
                             ? countryNames.ContainsKey("en")
-                                ? countryNames["en"]                            .ToString()
-                                : countryNames.First().Value                    .ToString()
+                                ? countryNames["en"].ToString()
+                                : countryNames.First().Value.ToString()
                             : string.Empty,
-                        cityNames                                                       != null
+                        cityNames != null
                             ? cityNames.ContainsKey("en")
-                                ? cityNames["en"]                               .ToString()
-                                : cityNames.First().Value                       .ToString()
+                                ? cityNames["en"].ToString()
+                                : cityNames.First().Value.ToString()
                             : string.Empty,
-                                          postal                      ?["code"]      ?.ToString()
+                        postal?["code"]?.ToString()
                         );
                 }
             }
