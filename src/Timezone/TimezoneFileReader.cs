@@ -47,9 +47,8 @@ namespace CyneRex.GeoIp.Timezone
                 var buffer = new byte[LINE_LENGTH];
                 lock (_locker)
                 {
-                    var s = _dataStream;
-                    s.Position = offset;
-                    s.Read(buffer, 0, LINE_LENGTH);
+                    _dataStream.Position = offset;
+                    _dataStream.Read(buffer, 0, LINE_LENGTH);
                 }
                 return Encoding.UTF8.GetString(buffer, 0, buffer.Length);
             }
@@ -96,8 +95,7 @@ namespace CyneRex.GeoIp.Timezone
         {
             try
             {
-                var count = _dataStream.Length / (LINE_LENGTH + LINE_END_LENGTH);
-                return count;
+                return _dataStream.Length / (LINE_LENGTH + LINE_END_LENGTH);
             }
             catch (Exception ex)
             {
